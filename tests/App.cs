@@ -100,12 +100,15 @@ public sealed class App : IDisposable
     /// </summary>
     public void Unread(int unread)
     {
-        Wait(() => Sent("set_int").Select(request => (int)request["value"]).LastOrDefault() == unread
-            && Sent("set_int").Any(), () => "unread count never became " + unread);
+        Wait(() =>
+        {
+            var sent = Sent("set_int");
+            return sent.Any() && (int)sent.Last()["value"] == unread;
+        }, () => "unread count never became " + unread);
     }
 
     /// <summary>
-    /// Taps each action on the page last shown and waits for the screen that follows.
+    /// Taps action on the page last shown and waits for the screen that follows.
     /// </summary>
     public string[] Tap(int action, int page, Func<string[], bool> match = null)
     {
