@@ -190,8 +190,8 @@ internal static class Dolores
                 (clockSynced && (pet.Death != wasDead || now - nextSave >= 20000000L)))
             {
                 try { Save(pet); nextSave = now; }
-                catch (IOException) { toast = "Progress could not save."; }
-                catch (UnauthorizedAccessException) { toast = "Progress could not save."; }
+                catch (IOException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; }
+                catch (UnauthorizedAccessException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; }
             }
             // A dead pet may stay only on the inbox (page 5) or the journal (page 7); any other
             // page is sent back to the memorial on page 0.
@@ -277,8 +277,8 @@ internal static class Dolores
                     // A failed save shows a toast and returns to the terrarium page.
                     UpdateAlerts(pet, clockPath, now);
                     try { Save(pet); }
-                    catch (IOException) { toast = "Progress could not save."; games.Reset(); }
-                    catch (UnauthorizedAccessException) { toast = "Progress could not save."; games.Reset(); }
+                    catch (IOException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; games.Reset(); }
+                    catch (UnauthorizedAccessException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; games.Reset(); }
                 }
             }
             // The unread count is sent to the host only when it differs from the last value sent.
@@ -922,12 +922,13 @@ internal static class Dolores
 
         /// <summary>
         /// Handles the clicks Run passes on, returning true when Pet changed in a way worth saving.
-        /// Order matters: the journal is checked before action 5 so that action leaves it, and
-        /// actions 5 and 4 are checked before the inbox so they work there too.
+        /// Order matters: the journal is checked before action 5 so that action leaves it, except
+        /// action 4 for a living pet, which opens the workshop as its label says; actions 5 and 4
+        /// are checked before the inbox so they work there too.
         /// </summary>
         public bool Choose(int action, Pet pet, long now)
         {
-            if (Page == Journal) return JournalAction(action, pet);
+            if (Page == Journal && !(action == 4 && pet.Death == 0)) return JournalAction(action, pet);
             if (action == 5) { ShowJournal(); return false; }
             if (Page == Workshop) return WorkshopAction(action, pet);
             if (action == 4)
