@@ -195,7 +195,7 @@ internal static class Dolores
             }
             // A dead pet may stay only on the inbox (page 5) or the journal (page 7); any other
             // page is sent back to the memorial on page 0.
-            if (pet.Death != 0 && games.Page != 5 && games.Page != 7) games.Reset();
+            if (pet.Death != 0 && games.Page != Games.Inbox && games.Page != Games.Journal) games.Reset();
             // Closing the app cancels a pending restart confirmation, clears any toast and returns
             // to the terrarium page, so the next opening starts fresh.
             if (!polled.app_open) confirmRestart = 0;
@@ -331,7 +331,7 @@ internal static class Dolores
                 portrait = (8 + pet.LastUpgrade).ToString(CultureInfo.InvariantCulture);
             // The eleventh field labels action 4: Back in the workshop, Upgrades for a living pet,
             // Messages for a dead one.
-            texts = texts.Concat(new[] { games.Page == 6 ? "Back"
+            texts = texts.Concat(new[] { games.Page == Games.Workshop ? "Back"
                 : (pet.Death == 0 ? "Upgrades" : "Messages") }).ToArray();
             if (games.Page == 0 && pet.Death == 0)
             {
@@ -348,7 +348,7 @@ internal static class Dolores
             }
             // The last two labels belong to action 5, which reads Terrarium while the journal is
             // open because there it leads back, and action 6, the inbox.
-            texts = texts.Concat(new[] { games.Page == 7 ? "Terrarium" : "Journal", "Messages" }).ToArray();
+            texts = texts.Concat(new[] { games.Page == Games.Journal ? "Terrarium" : "Journal", "Messages" }).ToArray();
             // The portrait is added last so it becomes field 1, right after the title, giving
             // fourteen published fields in all.
             texts = WithPortrait(texts, portrait);
@@ -887,7 +887,7 @@ internal static class Dolores
         /// </summary>
         private bool ReadInbox(int action, Pet pet)
         {
-            if (action == 3) { Page = 1; return false; }
+            if (action == 3) { Page = Lobby; return false; }
             if (pet.Messages.Count == 0) return false;
             if (action == 0) messageIndex = Math.Max(0, messageIndex - 1);
             if (action == 1) messageIndex = Math.Min(pet.Messages.Count - 1, messageIndex + 1);
@@ -906,10 +906,10 @@ internal static class Dolores
         /// </summary>
         public string Portrait()
         {
-            if (Page == 6) return (8 + upgrade).ToString(CultureInfo.InvariantCulture);
-            if (Page == 8 || (Page == 4 && game == Handling)) return "13";
-            if (Page == 2 || (Page == 4 && game == Trail)) return "4";
-            if (Page == 3 || (Page == 4 && game == Memory)) return "5";
+            if (Page == Workshop) return (8 + upgrade).ToString(CultureInfo.InvariantCulture);
+            if (Page == Handling || (Page == Results && game == Handling)) return "13";
+            if (Page == Trail || (Page == Results && game == Trail)) return "4";
+            if (Page == Memory || (Page == Results && game == Memory)) return "5";
             return "none";
         }
 
