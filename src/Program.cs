@@ -1189,11 +1189,11 @@ internal static class Dolores
                 return 21;
             // Action 1 on results tries the memory game during the cooldown, falls back to the
             // lobby and shows 3:00.
-            games.Choose(Lobby, pet, start);
+            games.Choose(1, pet, start);
             if (games.Page != Lobby || games.View(pet, start)[1]
                 != "Next game in 3:00.") return 22;
             start += TimeSpan.FromMinutes(3).Ticks;
-            games.Choose(Lobby, pet, start);
+            games.Choose(1, pet, start);
             if (games.Page != Memory || games.View(pet, start)[1].IndexOf(" > ", StringComparison.Ordinal) < 0) return 4;
             games.Choose(games.pattern[0], pet, start);
             if (games.round != 0) return 5;
