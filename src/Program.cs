@@ -155,9 +155,9 @@ internal static class Dolores
         // unsent.
         string[] previous = null;
         string toast = null;
-        // Both are UTC tick times: the toast disappears at toastUntil, and nextSave records when
+        // Both are UTC tick times: the toast disappears at toastUntil, and lastSave records when
         // the last clock-driven save happened.
-        long toastUntil = 0, nextSave = 0;
+        long toastUntil = 0, lastSave = 0;
         // Nonzero marks a pending restart confirmation and holds the earliest tick at which the
         // confirming tap is accepted.
         long confirmRestart = 0;
@@ -179,17 +179,17 @@ internal static class Dolores
             // Age only advances Updated; stat decay happens solely in SyncClock, so the pet does
             // not change while the clock file stays still.
             pet.Age(now);
-            int wasDead = pet.Death;
+            int previousDeath = pet.Death;
             bool clockSynced = pet.SyncClock(clockPath);
             bool alertChanged = UpdateAlerts(pet, clockPath, now);
             // Any alert change is saved at once. Clock progress alone is saved when it killed the
             // pet or when 20,000,000 ticks (2 seconds) have passed since the last such save, which
-            // limits disk writes while the clock advances every tick; nextSave starts at 0, so the
+            // limits disk writes while the clock advances every tick; lastSave starts at 0, so the
             // first synced tick always saves.
             if (alertChanged ||
-                (clockSynced && (pet.Death != wasDead || now - nextSave >= 20000000L)))
+                (clockSynced && (pet.Death != previousDeath || now - lastSave >= 20000000L)))
             {
-                try { Save(pet); nextSave = now; }
+                try { Save(pet); lastSave = now; }
                 catch (IOException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; }
                 catch (UnauthorizedAccessException) { toast = "Progress could not save."; toastUntil = now + TimeSpan.FromSeconds(5).Ticks; }
             }
@@ -588,15 +588,15 @@ internal static class Dolores
             double hungerRate = HasUpgrade(2) ? 8 : 10;
             double habitatRate = HasUpgrade(0) ? 4 : 5;
             double bondFactor = HasUpgrade(1) ? 1 : 1.25;
-            double hungerCurrent = Fullness / hungerRate;
-            double habitatCurrent = Habitat / habitatRate;
+            double hungerEmptyHours = Fullness / hungerRate;
+            double habitatEmptyHours = Habitat / habitatRate;
             // Hours from now until death by each cause: the time to reach zero plus whatever part
             // of the six-hour grace is unused.
-            double hungerDays = hungerCurrent + Math.Max(0, 6 - HungerDebt);
-            double habitatDays = habitatCurrent + Math.Max(0, 6 - HabitatDebt);
+            double hungerDeathHours = hungerEmptyHours + Math.Max(0, 6 - HungerDebt);
+            double habitatDeathHours = habitatEmptyHours + Math.Max(0, 6 - HabitatDebt);
             // Growth and decay stop at the moment of death, so a long gap does not age a dead pet
             // further.
-            double active = Math.Min(hours, Math.Min(hungerDays, habitatDays));
+            double active = Math.Min(hours, Math.Min(hungerDeathHours, habitatDeathHours));
             double previousAge = LifeHours;
             LifeHours += active;
             if (previousAge < 24 && LifeHours >= 24) Record("Dolores grew into a juvenile.");
@@ -604,11 +604,11 @@ internal static class Dolores
             // Completed sheds are counted from the window ends at 54, 102, 150 and so on:
             // floor((hours - 6) / 48). Moving from 53 to 54 hours raises the count from 0 to 1;
             // several windows completed in one step add several sheds but only one journal line.
-            int oldRuns = previousAge < 54 ? 0 : (int)((previousAge - 6) / 48);
-            int newRuns = LifeHours < 54 ? 0 : (int)((LifeHours - 6) / 48);
-            if (newRuns > oldRuns)
+            int oldSheds = previousAge < 54 ? 0 : (int)((previousAge - 6) / 48);
+            int newSheds = LifeHours < 54 ? 0 : (int)((LifeHours - 6) / 48);
+            if (newSheds > oldSheds)
             {
-                Sheds += newRuns - oldRuns;
+                Sheds += newSheds - oldSheds;
                 Record("Dolores finished shedding.");
             }
             // Bond decay carries fractions forward: bond 10 with the default factor over six hours
@@ -624,13 +624,13 @@ internal static class Dolores
             Fullness = Math.Max(0, Fullness - hungerRate * active);
             Habitat = Math.Max(0, Habitat - habitatRate * active);
             // Only the part of this step spent at zero adds to the debt.
-            HungerDebt += Math.Max(0, active - hungerCurrent);
-            HabitatDebt += Math.Max(0, active - habitatCurrent);
+            HungerDebt += Math.Max(0, active - hungerEmptyHours);
+            HabitatDebt += Math.Max(0, active - habitatEmptyHours);
             // The pet dies when the elapsed time reaches the nearer deadline; a tie counts as
             // hunger.
-            if (hours >= Math.Min(hungerDays, habitatDays))
+            if (hours >= Math.Min(hungerDeathHours, habitatDeathHours))
             {
-                Death = hungerDays <= habitatDays ? 1 : 2;
+                Death = hungerDeathHours <= habitatDeathHours ? 1 : 2;
                 Record(Death == 1 ? "Dolores passed away from hunger."
                     : "Dolores passed away after habitat neglect.");
             }
@@ -1129,11 +1129,11 @@ internal static class Dolores
             // The memory pattern, such as "Left > Right > Left", is listed only during the reveal;
             // after that the player picks from memory.
             bool showing = Page == Memory && now < revealUntil;
-            string status2 = Page == Trail ? clue
+            string gameStatus = Page == Trail ? clue
                 : showing ? string.Join(" > ", pattern.Select(i => Hides[i]).ToArray())
                 : "Pick hide " + (round + 1) + " of " + Rounds + ".";
             return new[] {
-                Page == Trail ? "Scent Trail" : "Hide Memory", status2,
+                Page == Trail ? "Scent Trail" : "Hide Memory", gameStatus,
                 "Round", Pet.Percent(100.0 * round / Rounds),
                 "Bond", Pet.Percent(pet.Bond), Page == Trail ? "Water" : "Left",
                 Page == Trail ? "Lamp" : "Middle", Page == Trail ? "Log" : "Right", "Quit"
