@@ -288,7 +288,6 @@ internal static class Dolores
                 session.SetUnread(unread);
                 publishedUnread = unread;
             }
-            string[] texts;
             // With the app closed, a screen is rendered only when the page differs from the last
             // published one, such as the switch back to page 0 on close; otherwise the tick just
             // waits 400 ms.
@@ -296,7 +295,7 @@ internal static class Dolores
             // Page 0 shows the terrarium view from Pet, with the toast as its message line; all
             // other pages render from Games. Both produce ten fields: title, message, four stat
             // fields and four button labels for actions 0 to 3.
-            texts = games.Page == 0 ? pet.View(toast) : games.View(pet, now);
+            string[] texts = games.Page == 0 ? pet.View(toast) : games.View(pet, now);
             if (pet.Death != 0 && games.Page == 0)
             {
                 texts = confirmRestart != 0
@@ -1012,7 +1011,6 @@ internal static class Dolores
                     pet.Bond += bond; pet.Fullness -= 6; pet.Habitat -= 4; pet.LastPlay = now;
                     if (bond > 0) result += " Bond +" + bond + "%.";
                 }
-                return true;
             }
             return true;
         }
