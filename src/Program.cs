@@ -1352,11 +1352,11 @@ internal static class Dolores
 
         // Feeding from zero clears five hours of hunger debt, so the pet survives another hour at
         // 32 - 10 = 22.
-        Pet clockedPet = new Pet { Fullness = 0, Habitat = 100, HungerDebt = 5, Updated = now };
-        string clockedMessage;
-        if (!clockedPet.Act("client_act_0", now, out clockedMessage)) return 17;
-        clockedPet.AdvanceGame(TimeSpan.FromHours(1).TotalSeconds);
-        if (clockedPet.Death != 0 || clockedPet.HungerDebt != 0 || clockedPet.Fullness != 22) return 18;
+        Pet fedPet = new Pet { Fullness = 0, Habitat = 100, HungerDebt = 5, Updated = now };
+        string actMessage;
+        if (!fedPet.Act("client_act_0", now, out actMessage)) return 17;
+        fedPet.AdvanceGame(TimeSpan.FromHours(1).TotalSeconds);
+        if (fedPet.Death != 0 || fedPet.HungerDebt != 0 || fedPet.Fullness != 22) return 18;
 
         string clockPath = Path.Combine(AppDir, "clock-test-" + Guid.NewGuid().ToString("N") + ".txt");
         try
@@ -1417,7 +1417,7 @@ internal static class Dolores
         if (shedPet.Stage() != "Juvenile" || shedPet.Journal.Count != 1) return 41;
         shedPet.LifeHours = 48;
         if (!shedPet.Shedding()) return 42;
-        if (shedPet.Act("client_act_1", now, out clockedMessage)) return 42;
+        if (shedPet.Act("client_act_1", now, out actMessage)) return 42;
         shedPet.LifeHours = 53;
         shedPet.AdvanceGame(TimeSpan.FromHours(1).TotalSeconds);
         if (shedPet.Sheds != 1 || shedPet.Shedding()) return 43;
